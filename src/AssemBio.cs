@@ -144,6 +144,7 @@ namespace NetCache
 						{
 							return;
 						}
+						i++;
 					}
 				}
 				this.ErrorDescription = string.Concat("Method Not Found\nClass: ", Class, "\nMethod: ", MethodName, "\n");

@@ -16,7 +16,7 @@ namespace NetCache
 			static ArrayList CLRObjects = new ArrayList();
 			static string lastErrorMsg;
 			static String moduleFilePath = "";
-			static string errClassNotFound = "";
+			static string errClassNotFound = "NameSpace.Class Not found in Assembly \n";
 			private static int CLRObjRecIndex;
 			private static uint CLRObjId = 0;
 			private const int S_OK = 0;
@@ -194,9 +194,9 @@ namespace NetCache
 			}
 			gchLoadEntity.Free();
 			gchLoadNameSpaceClass.Free();
-			gchGetContainer.Free();
-			gchLoadContainer.Free();
-			gchSetCtlTab.Free();
+			gchAcuToNetDispose.Free();
+			gchGetLastErrorMessage.Free();
+			gchExecFunction.Free();
 
 			return 0;
 		}
@@ -852,21 +852,20 @@ namespace NetCache
 			ObjectIdentifier = ObjectIdentifier.Replace('-', '_');
 
 			// Field access: the name follows the 16-character "garrerenfld_get_" or
-			// "garrerenfld_set_" prefix. Index 15 is the last prefix character, so an '@' there is
-			// skipped.
+			// "garrerenfld_set_" prefix, at index 16; an '@' there is skipped.
 			if (ObjectIdentifier.IndexOf("garrerenfld_get_") == 0 || ObjectIdentifier.IndexOf("garrerenfld_set_") == 0)
 			{
 				// Accessing property
 				LogMessage("Accessing property " + ObjectIdentifier + " in " + objRec.ProgID_Class + " (" + AcuHandle.ToString()+ ")") ; 
 				try
 				{
-					if (ObjectIdentifier[15] == '@')
+					if (ObjectIdentifier[16] == '@')
 					{
-						FieldName = ObjectIdentifier.Substring(16);
+						FieldName = ObjectIdentifier.Substring(17);
 					}
 					else
 					{
-						FieldName =ObjectIdentifier.Substring(15);
+						FieldName =ObjectIdentifier.Substring(16);
 					}
 					garreRenInstanceInfo = ( (CLRObjectRecord)CLRObjectData[CLRObjRecIndex]).ObjectInstance.GetType().GetField(FieldName,
 						BindingFlags.Public | BindingFlags.IgnoreCase | BindingFlags.Instance);

@@ -44,10 +44,11 @@ namespace NetCache
 
     public static void InitLogging()
     {
-        // Clear the instance if logging is turned off.
+        // Clear the instance if logging is turned off; no trace file is begun then.
         if(!logging)
         {
             instance=null;
+            return;
         }
 
         // Begin trace file
