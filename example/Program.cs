@@ -55,6 +55,9 @@ static class Program
 		return items;
 	}
 
+	// [N.]Name(args): the handle N, the name and the args; a class is written the same way, without N.
+	static readonly Regex CallPattern = new Regex(@"^(?:(\d+)\.)?([^(]+)(?:\((.*)\))?$");
+
 	static string Show(object value)
 	{
 		return value == null ? "null" : value.ToString();
@@ -88,17 +91,17 @@ static class Program
 
 		if (rc == 0)
 		{
-			Match cls = Regex.Match(args[1], @"^([^(]+)(?:\((.*)\))?$");
+			Match cls = CallPattern.Match(args[1]);
 			int[] passType;
-			object[] ctorArgs = ParseArgs(cls.Groups[2].Value, out passType);
-			rc = loadNameSpaceClass(cls.Groups[1].Value, 0, 0, ref ctorArgs);
+			object[] ctorArgs = ParseArgs(cls.Groups[3].Value, out passType);
+			rc = loadNameSpaceClass(cls.Groups[2].Value, 0, 0, ref ctorArgs);
 			Console.WriteLine("LoadNameSpaceClass: " + rc + ": " + lastError());
 		}
 
 		// CALL: [N.]Method(args), on the object under handle N or the class's object.
 		for (int c = 2; rc == 0 && c < args.Length; c++)
 		{
-			Match call = Regex.Match(args[c], @"^(?:(\d+)\.)?([^(]+)(?:\((.*)\))?$");
+			Match call = CallPattern.Match(args[c]);
 			uint target = call.Groups[1].Success ? uint.Parse(call.Groups[1].Value) : handle;
 			string name = call.Groups[2].Value;
 			int[] passType;
