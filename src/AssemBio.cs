@@ -106,7 +106,7 @@ namespace NetCache
 										{
 											break;
 										}
-										else if (this.ItemType.ToString() != this.ParamType.ToString().Substring(0, this.ItemType.ToString().Length))
+										else if (!this.ParamType.ToString().StartsWith(this.ItemType.ToString(), System.StringComparison.Ordinal))
 										{
 											break;
 										}
@@ -116,10 +116,19 @@ namespace NetCache
                                         // Same TypeCode but different types, such as an int
                                         // argument for an enum parameter; the argument is replaced
                                         // in the caller's array, so a later candidate sees the
-                                        // converted value.
+                                        // converted value. An object argument is passed as it is to
+                                        // a parameter, or a by-reference one, of its own, a base class
+                                        // or an interface type, and fits no other object parameter.
                                         if (this.ParamType.IsEnum)
                                         {
                                             Items[this.ItemPointer] = System.Enum.ToObject(this.ParamType, Items[this.ItemPointer]);
+                                        }
+                                        else if (this.ParamTypeCode == System.TypeCode.Object)
+                                        {
+                                            if (!(this.ParamType.IsByRef ? this.ParamType.GetElementType() : this.ParamType).IsAssignableFrom(this.ItemType))
+                                            {
+                                                break;
+                                            }
                                         }
                                         else
                                         {
@@ -157,8 +166,8 @@ namespace NetCache
 					this.ItemPointer = 0;
 					while (this.ItemPointer < Items.Length)
 					{
-						// Every argument is assumed non-null here; a null after the first throws.
-						this.ItemType = Items[this.ItemPointer].GetType();
+						// A null argument after the first is listed with TypeCode Empty.
+						this.ItemType = (Items[this.ItemPointer] != null ? Items[this.ItemPointer].GetType() : null);
 						this.ItemTypeCode = System.Type.GetTypeCode(this.ItemType);
 						AssemBio assemBio = this;
 						assemBio.ErrorDescription = string.Concat(new string[] { assemBio.ErrorDescription, "P", (this.ItemPointer + 1).ToString(), ": ", this.ItemTypeCode.ToString(), "\n" });

@@ -79,8 +79,9 @@ namespace NetCache
 			}
 			catch (System.Exception ex)
 			{
-				// The reader is not closed when an exception occurs; only the inner message, the
-				// outer one or a fallback with the path is kept.
+				// The reader is closed; only the inner message, the outer one or a fallback with the
+				// path is kept.
+				this.rdr.Close();
 				System.Exception inner = ex.InnerException;
 				if (inner != null && inner.Message.Length > 0)
 				{

@@ -96,6 +96,11 @@ namespace NetCache
 			{
 				Logger.logging = false;
 			}
+			// SetHandlerToATW reports a failed export in lastErrorMsg.
+			if (lastErrorMsg != "No Error")
+			{
+				return -1;
+			}
 			LogMessage("Startup successfull.");
 			return 0;
 		}
@@ -391,6 +396,12 @@ namespace NetCache
 			if ( strongName.Length > 0 ) 
 			{
 				LogMessage("  Strong Name: " + strongName);
+				if (strongName.Length > strongNameBytes.Length * 2)
+				{
+					lastErrorMsg = "Invalid strong name " + strongName;
+					LogMessage(lastErrorMsg);
+					return -3;
+				}
 				loadType |= loadTypes.STRONG;
 				b1 = 0;
 				// Reads the token as hex digit pairs: the even-position character gives the high
@@ -926,6 +937,14 @@ namespace NetCache
 						paramsArr = new Type[Items.Length];
 						for (int j=0; j< Items.Length; j++)
 						{
+							// A null item, such as a handle with no object, has no type to look
+							// the method up by, so no method is found.
+							if (Items[j] == null)
+							{
+								lastErrorMsg = "Parameter " + (j + 1).ToString() + " is null or an unknown handle";
+								LogMessage(lastErrorMsg);
+								return -2;
+							}
 							// Pass types above 16000 mark by-reference parameters, so the search
 							// uses ref parameter types.
 							if (passType[j] > 16000)

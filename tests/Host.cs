@@ -103,6 +103,7 @@ namespace NetCache.Tests
 		public void Fail() { throw new InvalidOperationException("overdrawn"); }
 		public Account Open(string owner) { return new Account(owner, 0); }
 		public int Transfer(Account to, int amount) { Balance -= amount; return to.Deposit(amount); }
+		public int Merge(object other) { return Balance += ((Account)other).Balance; }
 		public static string Bank() { return "NetCache bank"; }
 	}
 }

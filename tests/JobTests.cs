@@ -126,6 +126,9 @@ namespace NetCache.Tests
 			object[] ret;
 			Assert.Equal(-2, Host.Exec(account, "Deposit", out ret, 1, 2));
 			Assert.Equal("Method Not Found\nClass: NetCache.Tests.Account\nMethod: Deposit\nP1: Int32\nP2: Int32\n", Host.GetLastErrorMessage());
+			Assert.Equal(-2, Host.Exec(account, "Deposit", out ret, 1, null));
+			Assert.EndsWith("P1: Int32\nP2: Empty\n", Host.GetLastErrorMessage());
+			Assert.Equal(-2, Host.Exec(account, "Double", new[] { 0x4000 }, out ret, true));
 			Assert.Equal(-10, Host.Exec(account, "Fail", out ret));
 			Assert.Equal("overdrawn", Host.GetLastErrorMessage());
 			Assert.Equal(-11, Host.Exec(uint.MaxValue, "Fail", out ret));
@@ -154,6 +157,9 @@ namespace NetCache.Tests
 			Assert.Equal(7, ret[1]);
 			Assert.Equal(0, Host.Exec(account, "Transfer", new[] { (int)'E', 0 }, out ret, (int)child, 20));
 			Assert.Equal(27, ret[2]);
+			Assert.Equal(0, Host.Exec(account, "Merge", new[] { (int)'E' }, out ret, (int)child));
+			Assert.Equal(57, ret[1]);
+			Assert.Equal(-2, Host.Exec(child, "Transfer", new[] { (int)'E', 0 }, out ret, 999, 1));
 			Assert.Equal(0, Host.Exec(child, "garrerenfld_get_Owner", out ret, new object[] { null }));
 			Assert.Equal("carl", ret[1]);
 		}
