@@ -47,7 +47,7 @@ namespace NetCache
 			this.MethodFound = false;
 			// With a module given the lookup is limited to it, otherwise the whole assembly is
 			// searched, case-insensitively.
-			this.classType = ((this.LoadedModule == null ? false : true) ? this.LoadedModule.GetType(Class, false, true) : thisAssy.GetType(Class, false, true));
+			this.classType = (this.LoadedModule != null ? this.LoadedModule.GetType(Class, false, true) : thisAssy.GetType(Class, false, true));
 			if (this.classType == null)
 			{
 				this.ErrorDescription = string.Concat("NameSpace.Class Not found in Assembly \n", Class);
@@ -57,11 +57,10 @@ namespace NetCache
 				
                 this.MethodList = this.classType.GetMethods(BindingFlags.Public | BindingFlags.NonPublic
                     | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly | BindingFlags.IgnoreCase);
-				MethodInfo[] methodInfoArray = this.MethodList;
 				int i = 0;
-				while (i < (int)methodInfoArray.Length)
+				while (i < this.MethodList.Length)
 				{
-					MethodInfo m = methodInfoArray[i];
+					MethodInfo m = this.MethodList[i];
 					// Names compare case-insensitively and overloads are tried in GetMethods
 					// order; the first whose parameters all fit wins.
 					if (string.Compare(MethodName, m.Name, true) != 0)
@@ -76,13 +75,12 @@ namespace NetCache
 						// parameterless method can match.
 						if ( (Items.Length!=0) && (Items[0] != null) )
 						{
-							if (this.Params.Length == (int)Items.Length)
+							if (this.Params.Length == Items.Length)
 							{
 								this.ItemPointer = 0;
-								ParameterInfo[] parameterInfoArray = this.Params;
-								for (int j = 0; j < (int)parameterInfoArray.Length; j++)
+								for (int j = 0; j < this.Params.Length; j++)
 								{
-									ParameterInfo par = parameterInfoArray[j];
+									ParameterInfo par = this.Params[j];
 									// Reset per parameter so that a break on any parameter leaves
 									// the overload unmatched.
 									this.MethodFound = false;
@@ -169,8 +167,7 @@ namespace NetCache
 						// A null argument after the first is listed with TypeCode Empty.
 						this.ItemType = (Items[this.ItemPointer] != null ? Items[this.ItemPointer].GetType() : null);
 						this.ItemTypeCode = System.Type.GetTypeCode(this.ItemType);
-						AssemBio assemBio = this;
-						assemBio.ErrorDescription = string.Concat(new string[] { assemBio.ErrorDescription, "P", (this.ItemPointer + 1).ToString(), ": ", this.ItemTypeCode.ToString(), "\n" });
+						this.ErrorDescription = string.Concat(this.ErrorDescription, "P", (this.ItemPointer + 1).ToString(), ": ", this.ItemTypeCode.ToString(), "\n");
 						this.ItemPointer++;
 					}
 				}
