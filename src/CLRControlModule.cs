@@ -804,7 +804,7 @@ namespace NetCache
 			int passPar_ByVal = (int)'E';
 			// 'E' | 0x4000 is 0x45 | 0x4000 = 0x4045 = 16453, which is above the 16000 threshold
 			// used below, so this code counts as by reference.
-			int passPar_ByReference = (int)Convert.ToInt32('E' | 0x4000);
+			int passPar_ByReference = 'E' | 0x4000;
 
 			
 			int retItemIndex = 0;
