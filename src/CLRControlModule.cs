@@ -102,7 +102,7 @@ namespace NetCache
 				return -1;
 			}
 			LogMessage("Startup successfull.");
-			return 0;
+			return S_OK;
 		}
 
 		#region exports from .NET to the native host
@@ -203,7 +203,7 @@ namespace NetCache
 			gchGetLastErrorMessage.Free();
 			gchExecFunction.Free();
 
-			return 0;
+			return S_OK;
 		}
 
 		/// <summary>
@@ -321,14 +321,14 @@ namespace NetCache
 					{
 						LogMessage("  LoadEntity exception :" + e.Message);
 						lastErrorMsg = e.Message;
-						return -3;
+						return (int)errorReturns.ASSEMBLY_NOT_FOUND;
 					}
 					
 					if (assemblyHandle == null)
 					{
 						lastErrorMsg = assemXML.Assembly + " Assembly not found";
 						LogMessage("  LoadEntity exception :" + lastErrorMsg);
-						return -3;
+						return (int)errorReturns.ASSEMBLY_NOT_FOUND;
 					}	
 
 					CLRObjectRecord objRec = new CLRObjectRecord();
@@ -355,7 +355,7 @@ namespace NetCache
 					if (assemXML.lastErrorMsg != null && assemXML.lastErrorMsg.Length > 0)
 					{
 						lastErrorMsg = assemXML.lastErrorMsg;
-						return -3;
+						return (int)errorReturns.ASSEMBLY_NOT_FOUND;
 					}
 					// values from assemXML supercede passed-in values
 					if (assemXML.Assembly.Length > 0)
@@ -400,7 +400,7 @@ namespace NetCache
 				{
 					lastErrorMsg = "Invalid strong name " + strongName;
 					LogMessage(lastErrorMsg);
-					return -3;
+					return (int)errorReturns.ASSEMBLY_NOT_FOUND;
 				}
 				loadType |= loadTypes.STRONG;
 				b1 = 0;
@@ -553,13 +553,13 @@ namespace NetCache
 						lastErrorMsg = "Assembly not found " + fileName;
 					}
 					LogMessage(lastErrorMsg);
-					return -3;
+					return (int)errorReturns.ASSEMBLY_NOT_FOUND;
 				}		
 				if (assemblyHandle == null)
 				{
 					lastErrorMsg = lastErrorMsg + " Assembly not found";
 					LogMessage(lastErrorMsg);
-					return -3;
+					return (int)errorReturns.ASSEMBLY_NOT_FOUND;
 				}	
 			}		
 
@@ -601,7 +601,7 @@ namespace NetCache
 						lastErrorMsg = "LoadModule Failed " + moduleName;
 					}
 					LogMessage(lastErrorMsg);
-					return -3;
+					return (int)errorReturns.ASSEMBLY_NOT_FOUND;
 				}
 			}
 
@@ -676,7 +676,7 @@ namespace NetCache
 					{
 						lastErrorMsg = errClassNotFound + NameSpace_Class;
 						LogMessage(lastErrorMsg);
-						return -4;
+						return (int)errorReturns.NAMESPACE_CLASS_NOT_FOUND;
 					}
 				}
 
@@ -698,7 +698,7 @@ namespace NetCache
 					lastErrorMsg = "CreateInstance Failed " + NameSpace_Class;
 				}
 				LogMessage(lastErrorMsg);
-				return -5;
+				return (int)errorReturns.NAMESPACE_CLASS_FAILED;
 			}
 			
 			// A type that is not found is reported only after the try block, so with NoLoad 0 or 1
@@ -707,7 +707,7 @@ namespace NetCache
 			{  
 				lastErrorMsg = errClassNotFound + NameSpace_Class ;
 				LogMessage(lastErrorMsg);
-				return -4;
+				return (int)errorReturns.NAMESPACE_CLASS_NOT_FOUND;
 			}
 			
 			( (CLRObjectRecord)CLRObjectData[CLRObjRecIndex]).ProgID_Class = NameSpace_Class;
@@ -830,7 +830,7 @@ namespace NetCache
 			{
 			LogMessage("Object not found");
 				lastErrorMsg = "Internal error: Object not found";
-				return -11;
+				return (int)errorReturns.OBJECT_NOT_FOUND;
 			}
 
             for (int j =0; j<Items.Length;j++)
@@ -914,7 +914,7 @@ namespace NetCache
 						lastErrorMsg= "Field Failed: " + FieldName;
 					}
 					LogMessage(lastErrorMsg);
-					return -10;
+					return (int)errorReturns.METHOD_FAILED;
 				}
 			}			
 			else
@@ -943,7 +943,7 @@ namespace NetCache
 							{
 								lastErrorMsg = "Parameter " + (j + 1).ToString() + " is null or an unknown handle";
 								LogMessage(lastErrorMsg);
-								return -2;
+								return (int)errorReturns.METHOD_NOT_FOUND;
 							}
 							// Pass types above 16000 mark by-reference parameters, so the search
 							// uses ref parameter types.
@@ -1059,7 +1059,7 @@ namespace NetCache
 							lastErrorMsg = "Method Failed: " + ObjectIdentifier;
 						}
 						LogMessage(lastErrorMsg);
-						return -10;
+						return (int)errorReturns.METHOD_FAILED;
 					}
 				}
 				else
@@ -1085,7 +1085,7 @@ namespace NetCache
 						lastErrorMsg = "Could not find class method. Verify Method names are case sensitive and parameter information matches";
 					}
 					LogMessage(lastErrorMsg);
-					return -2;
+					return (int)errorReturns.METHOD_NOT_FOUND;
 				}
 			}
 
@@ -1123,7 +1123,7 @@ namespace NetCache
 			// values or null.
 			if (rslt[0] != null && Type.GetTypeCode(rslt[0].GetType()) == TypeCode.Object)
 			{
-				return 1;
+				return (int)errorReturns.RETURN_IS_OBJECT;
 			}
 			else
 			{
