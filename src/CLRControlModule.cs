@@ -726,25 +726,25 @@ namespace NetCache
 		/// </summary>
 		static void GetModulePath()
 		{
-			string funcName="acme";
+			string moduleName="acme";
 			LogMessage("GetModulePath");
 			int index = 0;
 			string strFullPath;
 			
-			IntPtr HPath = Marshal.StringToHGlobalAnsi(funcName);
-			uint curModule = GetModuleHandle(HPath);
+			IntPtr pModName = Marshal.StringToHGlobalAnsi(moduleName);
+			uint curModule = GetModuleHandle(pModName);
 			
 			if (curModule == 0)
 			{
-				Marshal.FreeHGlobal(HPath);
-				HPath = Marshal.StringToHGlobalAnsi("wrun32.exe");
-				curModule = GetModuleHandle(HPath);
+				Marshal.FreeHGlobal(pModName);
+				pModName = Marshal.StringToHGlobalAnsi("wrun32.exe");
+				curModule = GetModuleHandle(pModName);
 			}
 			if (curModule == 0)
 			{
-				Marshal.FreeHGlobal(HPath);
-				HPath = Marshal.StringToHGlobalAnsi("wrun32.dll");
-				curModule = GetModuleHandle(HPath);
+				Marshal.FreeHGlobal(pModName);
+				pModName = Marshal.StringToHGlobalAnsi("wrun32.dll");
+				curModule = GetModuleHandle(pModName);
 			}
 			StringBuilder strBld = new StringBuilder(256);
 			// When no name matched, curModule is 0, and GetModuleFileName with a null handle gives
@@ -763,7 +763,7 @@ namespace NetCache
 				moduleFilePath = strFullPath;
 			}
 			
-			Marshal.FreeHGlobal(HPath);
+			Marshal.FreeHGlobal(pModName);
 		}
 
 		// The ExecFunction() method performs an inspection on the CLR class on runtime, trying to find a public
